@@ -63,7 +63,7 @@ namespace zenc
                     {
                         if (lCmdParser.OptionPresent('c'))
                         {
-                            eOpts |= ZipEncrypter.EOptions.COMPRESS;
+                            eOpts |= ZipEncrypter.EOptions.Zipped;
                         }
 
                         bDeleteUnzippedInput = lCmdParser.OptionPresent('d');
@@ -109,7 +109,7 @@ namespace zenc
                             throw new ApplicationException("cannot change encryption/compression flags on pre-processed file");
                         }
 
-                        ZipEncrypter.UnzipUnencryptFile(eInputOptions, true, sInputFile, null, sPassword);
+                        ZipEncrypter.UnzipUnencryptFile(sInputFile, sPassword);
                     }
                     else
                     {
@@ -117,7 +117,7 @@ namespace zenc
                         // shorter than eight characters was already rejected during parsing.
                         if (!string.IsNullOrEmpty(sPassword))
                         {
-                            eOpts |= ZipEncrypter.EOptions.ENCRYPT;
+                            eOpts |= ZipEncrypter.EOptions.Encrypted;
                         }
 
                         // With neither compression nor a password there is nothing to do, so an
@@ -127,7 +127,7 @@ namespace zenc
                             throw new ApplicationException("cannot copy unprocessed file; specify encryption and/or compression");
                         }
 
-                        ZipEncrypter.ZipEncryptFile(eOpts, true, sInputFile, null, sPassword);
+                        ZipEncrypter.ZipEncryptFile(sInputFile, eOpts, sPassword);
                     }
 
                     // The input is deleted only after processing returned without throwing, so a
@@ -162,7 +162,7 @@ namespace zenc
                 "\t/p:password\t(P)assword used for encryption or decryption.\r\n" +
                 "\t/c\t\t(C)ompress input.\r\n" +
                 "\t/d\t\t(D)elete original input after processing.\r\n" +
-                "\tOutput file name defaults to '{inputFileName.ext}.{zenc|zpzenc|zpzenc}'\r\n" +
+                "\tOutput file name defaults to '{inputFileName.ext}.{zenc|zpenc|zpzenc}'\r\n" +
                 "\tOutput is encrypted if password given.\r\n";
             Console.WriteLine(sHelp);
         }

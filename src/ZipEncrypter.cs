@@ -4,6 +4,8 @@ using System.IO;
 using ICSharpCode.SharpZipLib.Zip;
 using ICSharpCode.SharpZipLib.Zip.Compression.Streams;
 
+using GWUtilities.Encryption;
+
 namespace zenc
 {
     public static class ZipEncrypter
