@@ -7,7 +7,7 @@ namespace GWUtilities.General
     public class CmdParser
     {
         [Flags]
-        public enum EFlags { None = 0, PARSE_LONGCASE = 1 };
+        public enum EFlags { PARSE_LONGCASE = 1 };
 
         public class CmdLineOption
         {
