@@ -121,7 +121,7 @@ namespace zenc
         private static void ExpandFromZipFile(string sfnSource, string sfnTarget)
         {
             FileStream fsIn = new FileStream(sfnSource, FileMode.Open, FileAccess.Read);
-            FileStream fsOut = new FileStream(sfnTarget, FileMode.Create);
+            using FileStream fsOut = new FileStream(sfnTarget, FileMode.Create);
             using (InflaterInputStream fsInflater = new InflaterInputStream(fsIn))
             {
                 // copy
@@ -188,8 +188,8 @@ namespace zenc
             string sTarget = AddSpecialExtension(sPathFile, eopt);
 
             // Any old target is removed first, because File.Copy without overwrite would throw if
-            // the target already existed.
-            if (File.Exists(sTarget))
+            // the target already existed; with no options the target is the input itself and stays.
+            if (File.Exists(sTarget) && sTarget != sPathFile)
                 File.Delete(sTarget);
 
             switch (eopt)
@@ -212,6 +212,7 @@ namespace zenc
 
             // restore recent modification date
             File.SetCreationTime(sTarget, dtModified);
+            File.SetLastWriteTime(sTarget, dtModified);
         }
 
         public static void UnzipUnencryptFile(string sPathFile, string sPassword = null)
@@ -256,6 +257,7 @@ namespace zenc
 
             // restore recent modification date
             File.SetCreationTime(sTarget, dtModified);
+            File.SetLastWriteTime(sTarget, dtModified);
         }
     }
 }

@@ -93,6 +93,9 @@ namespace zenc.Tests
         {
             Assert.Equal((3, "zenc: input file does not exist; terminated" + Environment.NewLine), Run("/c", Path.Combine(sDir, "none.txt")));
             Assert.Contains("zenc: cannot copy unprocessed file", Run(sFile).sOut);
+            // Called with no options the target name is the input's own, which must survive.
+            Assert.ThrowsAny<Exception>(() => ZipEncrypter.ZipEncryptFile(sFile, ZipEncrypter.EOptions.None));
+            Assert.Equal(byInput, File.ReadAllBytes(sFile));
             Assert.Equal(0, Run("/c", sFile).iExit);
             (int iExit, string sOut) = Run("/c", sFile + ".zpenc");
             Assert.Equal(3, iExit);
