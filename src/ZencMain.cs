@@ -19,7 +19,7 @@ namespace zenc
             string sPassword = null;
             string sInputFile = null;
             bool bDeleteUnzippedInput = false;
-            ZipEncrypter.EOptions eOpts = 0;
+            ZipEncrypter.EOptions eOpts = ZipEncrypter.EOptions.None;
 
             bool bParseOk = lCmdParser.Parse(args, "cdpo?", (int)CmdParser.EFlags.PARSE_LONGCASE);
 
@@ -100,11 +100,9 @@ namespace zenc
 
                     if (bInputFileIsZipped)
                     {
-                        ZipEncrypter.EOptions eInputOptions = ZipEncrypter.ExtensionOptions(sInputFile);
-
                         // Only /c can set eOpts at this point, so compression cannot be requested
                         // when restoring.
-                        if (eOpts != 0)
+                        if (eOpts != ZipEncrypter.EOptions.None)
                         {
                             throw new ApplicationException("cannot change encryption/compression flags on pre-processed file");
                         }
@@ -122,7 +120,7 @@ namespace zenc
 
                         // With neither compression nor a password there is nothing to do, so an
                         // output that merely copies the input is refused.
-                        if (eOpts == 0)
+                        if (eOpts == ZipEncrypter.EOptions.None)
                         {
                             throw new ApplicationException("cannot copy unprocessed file; specify encryption and/or compression");
                         }
