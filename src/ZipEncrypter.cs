@@ -103,14 +103,11 @@ namespace zenc
         public static DateTime MostRecentModification(string sFileName)
         {
             FileInfo fiInfo = new FileInfo(sFileName);
-            DateTime DateEarliest;
-
-            DateEarliest = DateVoid;
 
             // return most recent real date
-            if (fiInfo.CreationTime == DateEarliest)
+            if (fiInfo.CreationTime == DateVoid)
                 return fiInfo.LastAccessTime;
-            else if (fiInfo.LastWriteTime == DateEarliest)
+            else if (fiInfo.LastWriteTime == DateVoid)
                 return fiInfo.CreationTime;
             else
                 return (fiInfo.CreationTime > fiInfo.LastWriteTime) ? fiInfo.CreationTime : fiInfo.LastWriteTime;
@@ -127,11 +124,11 @@ namespace zenc
                 // copy
                 while (fsInflater.CanRead)
                 {
-                    int Byte = fsInflater.ReadByte();
+                    int iByte = fsInflater.ReadByte();
                     // ReadByte returns -1 at end of stream, and this check ends the copy there.
-                    if (Byte < 0 || Byte > byte.MaxValue)
+                    if (iByte < 0 || iByte > byte.MaxValue)
                         break;
-                    fsOut.WriteByte((byte)Byte);
+                    fsOut.WriteByte((byte)iByte);
                 }
             }
 
@@ -150,12 +147,12 @@ namespace zenc
                 // copy
                 while (fsIn.CanRead)
                 {
-                    int Byte = fsIn.ReadByte();
+                    int iByte = fsIn.ReadByte();
                     // Same end-of-stream test as in ExpandFromZipFile; -1 stops the loop.
-                    if (Byte < 0 || Byte > byte.MaxValue)
+                    if (iByte < 0 || iByte > byte.MaxValue)
                         break;
 
-                    fsDeflator.WriteByte((byte)Byte);
+                    fsDeflator.WriteByte((byte)iByte);
                 }
             }
 
